@@ -1,0 +1,122 @@
+/*
+ * Starts Alderwick.exe as its users do, `mono Alderwick.exe [--qa]`, from a temporary copy of its
+ * output folder. The page's messages go to its standard input; the tests read its standard
+ * output, exit code and the files it writes in qa/.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Alderwick.Tests
+{
+    public class LauncherTests
+    {
+        private sealed class Run
+        {
+            public int ExitCode;
+            public string Output;
+            public string Folder;
+            public string Qa(string name) => Path.Combine(Folder, "qa", name);
+            public string Log => File.ReadAllText(Qa("native-log.txt"));
+        }
+
+        /// <summary>indexHtml null keeps the built index.html; "" leaves it out.</summary>
+        private static Run Start(bool qa, string input, string indexHtml = null)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "alderwick-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string name in new[] { "Alderwick.exe", "Alderwick.exe.config", "Microsoft.Web.WebView2.dll", "index.html" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(folder, name));
+            }
+            if (indexHtml == "") { File.Delete(Path.Combine(folder, "index.html")); }
+            else if (indexHtml != null) { File.WriteAllText(Path.Combine(folder, "index.html"), indexHtml); }
+
+            ProcessStartInfo info = new ProcessStartInfo("mono", "Alderwick.exe" + (qa ? " --qa" : ""))
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using (Process process = Process.Start(info))
+            {
+                try
+                {
+                    process.StandardInput.Write(input);
+                    process.StandardInput.Close();
+                }
+                catch (IOException) { } // The launcher may have exited before reading its input.
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), "Alderwick.exe did not exit");
+                return new Run { ExitCode = process.ExitCode, Output = output, Folder = folder };
+            }
+        }
+
+        [Fact]
+        public void QaRunLogsRecordsVideoAndCapturesInOrder()
+        {
+            byte[] first = { 0x1A, 0x45, 0xDF, 0xA3 };
+            byte[] second = { 1, 2, 3 };
+            Run run = Start(true, "log:hello\nwebm:start\nwebm:" + Convert.ToBase64String(first) + "\nwebm:" + Convert.ToBase64String(second)
+                + "\ncapture-0\ncapture-1\ndone\n");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(new[] { "captured-0", "captured-1" }, run.Output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(first.Concat(second), File.ReadAllBytes(run.Qa("Gameplay.webm")));
+            foreach (int id in new[] { 0, 1 })
+            {
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(run.Qa("native-" + id + ".png")).Take(4));
+            }
+            // Each log line starts with its time of day, HH:mm:ss.fff and a space.
+            string[] log = File.ReadAllLines(run.Qa("native-log.txt")).Select(line => line.Substring(13)).ToArray();
+            Assert.Equal("Initialising QA host.", log[0]);
+            Assert.StartsWith("WebView2 ", log[1]);
+            Assert.Equal(new[] { "Navigation completed. https://alderwick.local/index.html?qa=1", "hello", "Saved native-0.png", "Saved native-1.png", "Done." }, log.Skip(2));
+        }
+
+        [Theory]
+        [InlineData("fatal:", "FAIL ")]
+        [InlineData("webm:start\nwebm:not*base64", "FAIL System.FormatException")]
+        public void QaFailuresLogFailAndExit1(string input, string expected)
+        {
+            // Each input line is one page message, so the fatal: text is one line longer than the
+            // 320 characters the player dialog keeps; QA logs all of it.
+            string text = new string('x', 400);
+            if (input == "fatal:") { input += text; expected += text; }
+            Run run = Start(true, input + "\ndone\n");
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains(expected, run.Log);
+        }
+
+        [Fact]
+        public void MissingIndexFailsWithHelp()
+        {
+            Run run = Start(true, "done\n", "");
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("FAIL Keep Alderwick.exe in the extracted game folder alongside index.html", run.Log);
+        }
+
+        [Fact]
+        public void OfflineGuardOmitsOnlyOutsideRequests()
+        {
+            Run run = Start(true, "done\n", "<html><script src=\"https://cdn.example/x.js\"></script><img src=\"pic.png\"><a href=\"data:,x\"></a></html>");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Single(Regex.Matches(run.Log, "External resource omitted\\."));
+        }
+
+        [Fact]
+        public void PlayerReadyToggleAndExit()
+        {
+            Run run = Start(false, "ready\nfullscreen-toggle\nexit\n");
+
+            Assert.Equal(0, run.ExitCode);
+        }
+    }
+}
