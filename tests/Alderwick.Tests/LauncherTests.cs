@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace Alderwick.Tests
@@ -23,8 +24,8 @@ namespace Alderwick.Tests
             public string Log => File.ReadAllText(Qa("native-log.txt"));
         }
 
-        /// <summary>indexHtml null keeps the built index.html; "" leaves it out.</summary>
-        private static Run Start(bool qa, string input, string indexHtml = null)
+        /// <summary>A temporary copy of the output folder. indexHtml null keeps the built index.html; "" leaves it out.</summary>
+        private static string Copy(string indexHtml)
         {
             string folder = Path.Combine(Path.GetTempPath(), "alderwick-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -34,7 +35,11 @@ namespace Alderwick.Tests
             }
             if (indexHtml == "") { File.Delete(Path.Combine(folder, "index.html")); }
             else if (indexHtml != null) { File.WriteAllText(Path.Combine(folder, "index.html"), indexHtml); }
+            return folder;
+        }
 
+        private static Process Launch(string folder, bool qa)
+        {
             ProcessStartInfo info = new ProcessStartInfo("mono", "Alderwick.exe" + (qa ? " --qa" : ""))
             {
                 WorkingDirectory = folder,
@@ -42,7 +47,13 @@ namespace Alderwick.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            using (Process process = Process.Start(info))
+            return Process.Start(info);
+        }
+
+        private static Run Start(bool qa, string input, string indexHtml = null)
+        {
+            string folder = Copy(indexHtml);
+            using (Process process = Launch(folder, qa))
             {
                 try
                 {
@@ -54,6 +65,31 @@ namespace Alderwick.Tests
                 Assert.True(process.WaitForExit(60000), "Alderwick.exe did not exit");
                 return new Run { ExitCode = process.ExitCode, Output = output, Folder = folder };
             }
+        }
+
+        /// <summary>Runs xdotool, which finds the window, reads its size and presses keys on the X display.</summary>
+        private static string Xdotool(string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        private static bool Covers(string window)
+        {
+            string[] display = Xdotool("getdisplaygeometry").Trim().Split(' ');
+            return Xdotool("getwindowgeometry --shell " + window).Contains("WIDTH=" + display[0] + "\nHEIGHT=" + display[1] + "\n");
+        }
+
+        /// <summary>Waits up to ten seconds for the window to cover the whole display, or not to.</summary>
+        private static void AssertFullScreen(string window, bool full)
+        {
+            for (int i = 0; i < 100 && Covers(window) != full; i++) { Thread.Sleep(100); }
+            Assert.Equal(full, Covers(window));
         }
 
         [Fact]
@@ -83,7 +119,7 @@ namespace Alderwick.Tests
         [InlineData("webm:start\nwebm:not*base64", "FAIL System.FormatException")]
         public void QaFailuresLogFailAndExit1(string input, string expected)
         {
-            // Each input line is one page message, so the fatal: text is one line longer than the
+            // Each input line is one page message, so the fatal: text is one line, longer than the
             // 320 characters the player dialog keeps; QA logs all of it.
             string text = new string('x', 400);
             if (input == "fatal:") { input += text; expected += text; }
@@ -112,11 +148,31 @@ namespace Alderwick.Tests
         }
 
         [Fact]
-        public void PlayerReadyToggleAndExit()
+        public void PlayerStartsFullScreenAndTogglesOncePerPress()
         {
-            Run run = Start(false, "ready\nfullscreen-toggle\nexit\n");
-
-            Assert.Equal(0, run.ExitCode);
+            using (Process process = Launch(Copy(null), false))
+            {
+                process.StandardInput.WriteLine("ready");
+                process.StandardInput.Flush();
+                string window = Xdotool("search --sync --name ^Alderwick$").Split('\n')[0];
+                AssertFullScreen(window, true);
+                Xdotool("key F11");
+                AssertFullScreen(window, false);
+                // Held down, F11 repeats its key down for a second but toggles only once.
+                Xdotool("keydown F11");
+                AssertFullScreen(window, true);
+                for (int i = 0; i < 5; i++) { Thread.Sleep(200); Assert.True(Covers(window)); }
+                Xdotool("keyup F11");
+                Xdotool("key alt+Return");
+                AssertFullScreen(window, false);
+                process.StandardInput.WriteLine("fullscreen-toggle");
+                process.StandardInput.Flush();
+                AssertFullScreen(window, true);
+                process.StandardInput.WriteLine("exit");
+                process.StandardInput.Close();
+                Assert.True(process.WaitForExit(60000), "Alderwick.exe did not exit");
+                Assert.Equal(0, process.ExitCode);
+            }
         }
     }
 }
