@@ -115,18 +115,17 @@ namespace Alderwick.Tests
         }
 
         [Theory]
-        [InlineData("fatal:", "FAIL ")]
+        [InlineData("fatal:{0}", "FAIL {0}")]
         [InlineData("webm:start\nwebm:not*base64", "FAIL System.FormatException")]
         public void QaFailuresLogFailAndExit1(string input, string expected)
         {
-            // Each input line is one page message, so the fatal: text is one line, longer than the
-            // 320 characters the player dialog keeps; QA logs all of it.
+            // Each input line is one page message, so {0}, the fatal: text, is one line, longer than
+            // the 320 characters the player dialog keeps; QA logs all of it.
             string text = new string('x', 400);
-            if (input == "fatal:") { input += text; expected += text; }
-            Run run = Start(true, input + "\ndone\n");
+            Run run = Start(true, string.Format(input, text) + "\ndone\n");
 
             Assert.Equal(1, run.ExitCode);
-            Assert.Contains(expected, run.Log);
+            Assert.Contains(string.Format(expected, text), run.Log);
         }
 
         [Fact]
