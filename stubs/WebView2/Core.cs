@@ -23,7 +23,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebResourceRequestSourceKinds { All }
     public enum CoreWebView2PermissionState { Deny }
     public enum CoreWebView2CapturePreviewImageFormat { Png }
-    public enum CoreWebView2WebErrorStatus { Unknown }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
 
     /// <summary>Never thrown here: the stand-in is always present.</summary>
@@ -89,9 +89,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) { IsSuccess = isSuccess; }
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus) { IsSuccess = isSuccess; WebErrorStatus = webErrorStatus; }
         public bool IsSuccess { get; }
-        public CoreWebView2WebErrorStatus WebErrorStatus => CoreWebView2WebErrorStatus.Unknown;
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
@@ -151,8 +151,9 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>
         /// Runs on the UI thread after the call returns: NavigationStarting, the document's request,
-        /// NavigationCompleted, then one request for each src and href of the document. After the
-        /// first page that loads, the page's messages start to arrive.
+        /// NavigationCompleted, then one request for each src and href of the document, and the
+        /// navigation that a meta refresh in the document names. A cancelled navigation completes
+        /// as OperationCanceled. After the first page that loads, the page's messages start to arrive.
         /// </summary>
         public void Navigate(string uri)
         {
@@ -160,15 +161,22 @@ namespace Microsoft.Web.WebView2.Core
             {
                 CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(uri);
                 NavigationStarting?.Invoke(this, starting);
-                if (starting.Cancel) { return; }
+                if (starting.Cancel)
+                {
+                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                    return;
+                }
                 byte[] document = Load(uri);
                 Source = uri;
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(document != null));
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(document != null, CoreWebView2WebErrorStatus.Unknown));
                 if (document == null) { return; }
-                foreach (Match link in Regex.Matches(Encoding.UTF8.GetString(document), "(?:src|href)=\"([^\"]*)\""))
+                string text = Encoding.UTF8.GetString(document);
+                foreach (Match link in Regex.Matches(text, "(?:src|href)=\"([^\"]*)\""))
                 {
                     if (Uri.TryCreate(new Uri(uri), link.Groups[1].Value, out Uri resource)) { Load(resource.AbsoluteUri); }
                 }
+                Match refresh = Regex.Match(text, "http-equiv=\"refresh\" content=\"\\d+;\\s*url=([^\"]*)\"", RegexOptions.IgnoreCase);
+                if (refresh.Success && Uri.TryCreate(new Uri(uri), refresh.Groups[1].Value, out Uri next)) { Navigate(next.AbsoluteUri); }
                 StartPage();
             }));
         }
