@@ -140,7 +140,9 @@ namespace Alderwick.Tests
         [Fact]
         public void OfflineGuardOmitsOnlyOutsideRequests()
         {
-            Run run = Start(true, "done\n", "<html><script src=\"https://cdn.example/x.js\"></script><img src=\"pic.png\"><a href=\"data:,x\"></a></html>");
+            // The meta refresh is a navigation away from the game: it is blocked and the run goes on.
+            Run run = Start(true, "done\n", "<html><meta http-equiv=\"refresh\" content=\"0; url=https://cdn.example/\">"
+                + "<script src=\"https://cdn.example/x.js\"></script><img src=\"pic.png\"><a href=\"data:,x\"></a></html>");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Single(Regex.Matches(run.Log, "External resource omitted\\."));
