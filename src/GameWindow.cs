@@ -202,8 +202,7 @@ internal sealed class GameWindow : Form
     /// </summary>
     private static bool LocalOrigin(string address)
     {
-        Uri uri;
-        return Uri.TryCreate(address, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == Host
+        return Uri.TryCreate(address, UriKind.Absolute, out Uri uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == Host
             && uri.IsDefaultPort && uri.UserInfo.Length == 0;
     }
 
@@ -241,18 +240,16 @@ internal sealed class GameWindow : Form
         // is hidden or occluded.
         if (qa) { arguments += " --autoplay-policy=no-user-gesture-required --disable-backgrounding-occluded-windows --disable-renderer-backgrounding --disable-background-timer-throttling --disable-features=CalculateNativeWinOcclusion"; }
         CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(arguments);
-        CoreWebView2Environment env;
-        CoreWebView2 core;
         try
         {
-            env = await CoreWebView2Environment.CreateAsync(null, profile, options);
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, profile, options);
             // The form may have closed during each await; in that case setup stops before it
             // touches the control.
             if (closing) { return; }
             await view.EnsureCoreWebView2Async(env);
             if (closing) { return; }
             view.AllowExternalDrop = false;
-            core = view.CoreWebView2;
+            CoreWebView2 core = view.CoreWebView2;
             CoreWebView2Settings settings = core.Settings;
             settings.AreBrowserAcceleratorKeysEnabled = false;
             settings.AreDefaultContextMenusEnabled = false;
@@ -405,7 +402,7 @@ internal sealed class GameWindow : Form
                 // plus "...", under a fixed help sentence. QA logs the full text.
                 detail = detail.Split('\n')[0].Trim();
                 if (detail.Length > 320) { detail = detail.Substring(0, 320) + "..."; }
-                detail = "Alderwick stopped. Check that the game folder is complete and WebGL 2 is available, then restart Alderwick." + "\n\n" + detail;
+                detail = "Alderwick stopped. Check that the game folder is complete and WebGL 2 is available, then restart Alderwick.\n\n" + detail;
             }
             Fail(detail);
             return;
@@ -475,6 +472,6 @@ internal sealed class GameWindow : Form
         }
         if (closing) { return; }
         Log("Saved " + Path.GetFileName(path));
-        core.PostWebMessageAsString("captured-" + id.ToString());
+        core.PostWebMessageAsString("captured-" + id);
     }
 }
