@@ -326,17 +326,17 @@ internal sealed class GameWindow : Form
 
     /// <summary>
     /// F11, or Enter with Alt down (or while an Alt+Enter is already held), toggles full screen
-    /// once per press. hold records whether the key was already down, so repeats are swallowed
+    /// once per press. wasHeld records whether the key was already down, so repeats are swallowed
     /// without toggling. The toggle is posted so the form changes after the key event has finished.
     /// </summary>
     private void OnShortcut(object sender, KeyEventArgs e)
     {
-        bool hold;
-        if (e.KeyCode == Keys.F11) { hold = f11Held; f11Held = true; }
-        else if (e.KeyCode == Keys.Return && (e.Alt || altEnterHeld)) { hold = altEnterHeld; altEnterHeld = true; }
+        bool wasHeld;
+        if (e.KeyCode == Keys.F11) { wasHeld = f11Held; f11Held = true; }
+        else if (e.KeyCode == Keys.Return && (e.Alt || altEnterHeld)) { wasHeld = altEnterHeld; altEnterHeld = true; }
         else { return; }
         e.Handled = true;
-        if (!hold && !closing) { BeginInvoke(new Action(delegate { SetFullScreen(!full); })); }
+        if (!wasHeld && !closing) { BeginInvoke(new Action(delegate { SetFullScreen(!full); })); }
     }
 
     /// <summary>
