@@ -294,7 +294,8 @@ internal sealed class GameWindow : Form
             core.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs a)
             {
                 // A failed top-level load ends the run, but not one that was cancelled, such as a
-                // blocked link. On success, player mode focuses the view so shortcuts and game keys reach it.
+                // blocked link. On success, player mode focuses the view so shortcuts and game keys
+                // reach it.
                 if (!a.IsSuccess) { if (a.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) { Fail("Unable to open the game. " + a.WebErrorStatus); } return; }
                 if (qa) { Log("Navigation completed. " + core.Source); }
                 else { view.Focus(); }
